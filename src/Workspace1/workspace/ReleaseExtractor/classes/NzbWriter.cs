@@ -123,7 +123,7 @@ namespace ReleaseExtractor.classes
             sha.ComputeHash(msg);
             string fileHash = BitConverter.ToString(sha.Hash);
             fileHash = fileHash.Replace("-", "");
-            string fileName = Path.Combine(outputPath.FullName, fileHash + ".nzb");
+            string fileName = Path.Combine(outputPath.FullName, fileHash + (this.compress ? ".nzb.gz" : ".nzb"));
 
             FileInfo finfo = new FileInfo(fileName);
 
@@ -145,7 +145,7 @@ namespace ReleaseExtractor.classes
                         writer.Flush();
                         writer.BaseStream.Position = 0;
 
-                        using (FileStream fstream = File.Create(finfo.FullName + ".gz"))
+                        using (FileStream fstream = File.Create(finfo.FullName))
                         using (GZipStream gs = new GZipStream(fstream, CompressionMode.Compress))
                         {
                             writer.BaseStream.CopyTo(gs);
