@@ -15,7 +15,10 @@ namespace ReleaseExtractor.Tests
             release.TotalFiles = 1;
             ReleaseFile file = new ReleaseFile();
             file.FileName = "my.rar";
-            file.Parts.Add(1, new ReleaseFilePart { PartNo = 1, MessageId = "p1" });
+            ReleaseFilePart part = new ReleaseFilePart();
+            part.PartNo = 1;
+            part.MessageId = "p1";
+            file.Parts.Add(1, part);
             release.Files.Add("my.rar", file);
             DirectoryInfo output = Directory.CreateTempSubdirectory();
             NzbWriter writer = new NzbWriter("alt.binaries.test", output, true);
