@@ -20,6 +20,7 @@ namespace ReleaseExtractor.Tests
         };
         private static readonly string IncompleteRelease = Line(40, "Other.Release [1/1] - \"o.rar\" yEnc (1/2)", "o1");
         private static readonly string BrokenLine = Line(50, "Broken post 17", "b1");
+        private static readonly string[] EveryKind = CompleteRelease.Append(IncompleteRelease).Append(BrokenLine).ToArray();
 
         private readonly string dir = Directory.CreateTempSubdirectory().FullName;
         private readonly string header;
@@ -142,7 +143,7 @@ namespace ReleaseExtractor.Tests
         [Fact]
         public void ArticlesOfWrittenReleaseAreFlaggedUsedAndSkippedNextRun()
         {
-            this.Run(CompleteRelease.Append(IncompleteRelease).Append(BrokenLine).ToArray());
+            this.Run(EveryKind);
 
             Assert.Equal(new[] { "1", "1", "1", "0", "0" }, File.ReadAllLines(this.header).Select(l => l.Split('\t')[6]));
             string printed = this.Run();
@@ -153,7 +154,7 @@ namespace ReleaseExtractor.Tests
         [Fact]
         public void ReportPrintsTheCounts()
         {
-            string printed = this.Run(CompleteRelease.Append(IncompleteRelease).Append(BrokenLine).ToArray());
+            string printed = this.Run(EveryKind);
 
             Assert.Contains("Total Articles    : 5", printed);
             Assert.Contains("Valid Articles    : 4", printed);
