@@ -44,6 +44,11 @@ namespace ReleaseExtractor.Tests
             Assert.Equal(1, release.StatFilesToFew);
             Assert.Equal(1, release.StatMissingParts);
             Assert.Equal(new long[] { 101, 102 }, used);
+
+            Release empty = Build(1, File(1, 2));
+            empty.UpdateStats(new List<long>());
+            Assert.False(empty.IsComplete());
+            Assert.Equal(2, empty.StatMissingParts);
         }
 
         [Fact]

@@ -56,6 +56,7 @@ namespace ReleaseExtractor.classes
                 if (parts.Count == 0)
                 {
                     this.StatMissingParts += total;
+                    continue;
                 }
                 parts.Sort();
 
