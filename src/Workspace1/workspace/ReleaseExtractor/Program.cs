@@ -58,11 +58,11 @@ namespace ReleaseExtractor
 
             Dictionary<string, Release> releases = new Dictionary<string, Release>();
             HashSet<string> parseErrors = new HashSet<string>();
-            int countDupK = 0;
-            int countDupD = 0;
-            int countLinesP = 0;
+            int countDupUpdated = 0;
+            int countDupDropped = 0;
+            int countLinesValid = 0;
 
-            int countLinesS = 0;            
+            int countLinesTotal = 0;            
 
             //read header file
             StreamReader reader = new StreamReader(inputHeaderFile.FullName);
@@ -74,11 +74,11 @@ namespace ReleaseExtractor
                 {
                     ArticleInfo info = new ArticleInfo(line);
                     if (info.ParseResult == -3 || info.ParseResult == 0)
-                        countLinesS++;
+                        countLinesTotal++;
 
                     if (info.ParseResult == 0)
                     {
-                        countLinesP++;
+                        countLinesValid++;
 
                         string releaseKey = info.ReleaseName + " (" + info.ReleaseTotalFiles + ")";
                         Release release;
@@ -121,7 +121,7 @@ namespace ReleaseExtractor
                             //check if indexid is lower (this means the article came before the previous part)
                             if (info.ArticleIndexId < part.MessageIndexId)
                             {
-                                countDupK++;
+                                countDupUpdated++;
                                 part.PartNo = info.FilePartNo;
                                 part.MessageId = info.ArticleId;
                                 part.MessageIndexId = info.ArticleIndexId;
@@ -130,7 +130,7 @@ namespace ReleaseExtractor
                             }
                             else
                             {
-                                countDupD++;
+                                countDupDropped++;
                             }                         
                         }
                         else
@@ -226,11 +226,11 @@ namespace ReleaseExtractor
 
             Console.WriteLine("Writing Parse Errors Duration : " + DateTime.Now.Subtract(dtTimer).TotalSeconds);
 
-            Console.WriteLine("Total Articles    : " + countLinesS.ToString("N0"));
-            Console.WriteLine("Valid Articles    : " + countLinesP.ToString("N0"));
-            Console.WriteLine("Valid %           : " + (((double)countLinesP / (double)countLinesS) * 100).ToString("000.000"));
-            Console.WriteLine("Duplicate Updated : " + countDupK.ToString("N0"));
-            Console.WriteLine("Duplicate Dropped : " + countDupD.ToString("N0"));
+            Console.WriteLine("Total Articles    : " + countLinesTotal.ToString("N0"));
+            Console.WriteLine("Valid Articles    : " + countLinesValid.ToString("N0"));
+            Console.WriteLine("Valid %           : " + (((double)countLinesValid / (double)countLinesTotal) * 100).ToString("000.000"));
+            Console.WriteLine("Duplicate Updated : " + countDupUpdated.ToString("N0"));
+            Console.WriteLine("Duplicate Dropped : " + countDupDropped.ToString("N0"));
             Console.WriteLine("Verifying and writing NZBs");
 
             int fileComplete = 0;
@@ -244,11 +244,11 @@ namespace ReleaseExtractor
 
             NzbWriter nzbWriter = new NzbWriter(groupFromName, nzbTargetPath, true);
 
-            List<Release> sortedKeys = releases.Values.ToList<Release>();
+            List<Release> releaseList = releases.Values.ToList<Release>();
 
             HashSet<long> usedKeys = new HashSet<long>();
 
-            foreach (Release release in sortedKeys)
+            foreach (Release release in releaseList)
             {
                 List<long> usedFileIndexIds = new List<long>();
                 release.UpdateStats(usedFileIndexIds);
@@ -304,9 +304,9 @@ namespace ReleaseExtractor
                         long msgIndex = long.Parse(splitLine[0]);
                         DateTime msgDate = DateTime.ParseExact(splitLine[1], "u", System.Globalization.CultureInfo.InvariantCulture);
                         int msgBytes = int.Parse(splitLine[5]);
-                        int ask = int.Parse(splitLine[6]);
+                        int used = int.Parse(splitLine[6]);
 
-                        if (ask == 1 || usedKeys.Contains(msgIndex))
+                        if (used == 1 || usedKeys.Contains(msgIndex))
                         {                                                        
                             writer.WriteLine(splitLine[0] + "\t" + splitLine[1] + "\t" + splitLine[2] + "\t" + splitLine[3] + "\t" + splitLine[4] + "\t" + splitLine[5] + "\t" + (1));
                         }
