@@ -88,10 +88,9 @@ namespace ReleaseExtractor
                         }
                         else
                         {
-                            Release newrelease = new Release();
-                            newrelease.ReleaseName = info.ReleaseName;
-                            newrelease.TotalFiles = info.ReleaseTotalFiles;
-                            release = newrelease;
+                            release = new Release();
+                            release.ReleaseName = info.ReleaseName;
+                            release.TotalFiles = info.ReleaseTotalFiles;
 
                             releases.Add(releaseKey, release);
                         }
@@ -104,13 +103,12 @@ namespace ReleaseExtractor
                         }
                         else
                         {
-                            ReleaseFile newfile = new ReleaseFile();
-                            newfile.FileName = info.FileName;
-                            newfile.TotalFileParts = info.TotalFileParts;
-                            newfile.FileNumber = info.ReleaseFileNo;
-                            newfile.Subject = info.FileSubject;
-                            newfile.PostedBy = info.ArticlePostedBy;
-                            file = newfile;
+                            file = new ReleaseFile();
+                            file.FileName = info.FileName;
+                            file.TotalFileParts = info.TotalFileParts;
+                            file.FileNumber = info.ReleaseFileNo;
+                            file.Subject = info.FileSubject;
+                            file.PostedBy = info.ArticlePostedBy;
                             release.Files.Add(fileKey, file);
                         }
 
@@ -135,13 +133,12 @@ namespace ReleaseExtractor
                         }
                         else
                         {
-                            ReleaseFilePart newpart = new ReleaseFilePart();
-                            newpart.PartNo = info.FilePartNo;
-                            newpart.MessageId = info.ArticleId;
-                            newpart.MessageIndexId = info.ArticleIndexId;
-                            newpart.Size = info.ArticleBytes;
-                            newpart.Date = info.ArticleDate;
-                            ReleaseFilePart part = newpart;
+                            ReleaseFilePart part = new ReleaseFilePart();
+                            part.PartNo = info.FilePartNo;
+                            part.MessageId = info.ArticleId;
+                            part.MessageIndexId = info.ArticleIndexId;
+                            part.Size = info.ArticleBytes;
+                            part.Date = info.ArticleDate;
 
                             file.Parts.Add(info.FilePartNo, part);
                         }
@@ -228,7 +225,7 @@ namespace ReleaseExtractor
 
             Console.WriteLine("Total Articles    : " + countLinesTotal.ToString("N0"));
             Console.WriteLine("Valid Articles    : " + countLinesValid.ToString("N0"));
-            Console.WriteLine("Valid %           : " + (((double)countLinesValid / (double)countLinesTotal) * 100).ToString("000.000"));
+            Console.WriteLine("Valid %           : " + (((double)countLinesValid / countLinesTotal) * 100).ToString("000.000"));
             Console.WriteLine("Duplicate Updated : " + countDupUpdated.ToString("N0"));
             Console.WriteLine("Duplicate Dropped : " + countDupDropped.ToString("N0"));
             Console.WriteLine("Verifying and writing NZBs");
@@ -308,11 +305,11 @@ namespace ReleaseExtractor
 
                         if (used == 1 || usedKeys.Contains(msgIndex))
                         {                                                        
-                            writer.WriteLine(splitLine[0] + "\t" + splitLine[1] + "\t" + splitLine[2] + "\t" + splitLine[3] + "\t" + splitLine[4] + "\t" + splitLine[5] + "\t" + (1));
+                            writer.WriteLine(splitLine[0] + "\t" + splitLine[1] + "\t" + splitLine[2] + "\t" + splitLine[3] + "\t" + splitLine[4] + "\t" + splitLine[5] + "\t" + 1);
                         }
                         else
                         {
-                            writer.WriteLine(splitLine[0] + "\t" + splitLine[1] + "\t" + splitLine[2] + "\t" + splitLine[3] + "\t" + splitLine[4] + "\t" + splitLine[5] + "\t" + (0));
+                            writer.WriteLine(splitLine[0] + "\t" + splitLine[1] + "\t" + splitLine[2] + "\t" + splitLine[3] + "\t" + splitLine[4] + "\t" + splitLine[5] + "\t" + 0);
                         }
                         
                     }
