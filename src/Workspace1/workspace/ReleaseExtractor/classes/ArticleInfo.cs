@@ -107,22 +107,22 @@ namespace ReleaseExtractor.classes
             if (myMatch.Count == 0)
                 return "no part nums";
 
-            string file_one = myMatch[0].Groups[1].Value.Trim(); //(045/123)
+            string file_subject = myMatch[0].Groups[1].Value.Trim(); //(045/123)
             string part_curr = myMatch[0].Groups[2].Value.Trim();
-            string file_total = myMatch[0].Groups[3].Value.Trim();
+            string part_total = myMatch[0].Groups[3].Value.Trim();
 
             this.FilePartNo = int.Parse(part_curr);
-            this.TotalFileParts = int.Parse(file_total);
+            this.TotalFileParts = int.Parse(part_total);
 
             if (this.FilePartNo > this.TotalFileParts)
                 return "to many parts";
 
-            this.FileSubject = file_one;
+            this.FileSubject = file_subject;
             this.FileSubject = this.FileSubject.Trim();
             //parse filename
             strRe = @".*\""(.*)\"".*";
             myRegex = new Regex(strRe, RegexOptions.IgnoreCase);
-            myMatch = myRegex.Matches(file_one);
+            myMatch = myRegex.Matches(file_subject);
 
             if (myMatch.Count != 1)
                 return "no filename";
@@ -132,19 +132,19 @@ namespace ReleaseExtractor.classes
                 return "filename empty";
 
             //remove the filename from the string
-            file_one = file_one.Replace(this.FileName, "");
+            file_subject = file_subject.Replace(this.FileName, "");
 
             //parse file count curr/total
             strRe = @"(([0-9]{1,4})[\s]*\/[\s]*([0-9]{1,4}))";
             myRegex = new Regex(strRe, RegexOptions.IgnoreCase);
-            myMatch = myRegex.Matches(file_one);
+            myMatch = myRegex.Matches(file_subject);
 
             if (myMatch.Count != 1)
             {
                 //parse file count "(16 of 26)"
                 strRe = @"(([0-9]{1,4})[\s]*of[\s]*([0-9]{1,4}))";
                 myRegex = new Regex(strRe, RegexOptions.IgnoreCase);
-                myMatch = myRegex.Matches(file_one);
+                myMatch = myRegex.Matches(file_subject);
 
                 if (myMatch.Count != 1)
                     return "no file nums";
