@@ -28,7 +28,7 @@ namespace ReleaseExtractor.classes
         //returns hash
         public String writeNZB(Release release)
         {
-            DateTime dtStart = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime dtStart = DateTime.UnixEpoch;
             StringBuilder hashBuilder = new StringBuilder();
 
             XmlDocument xdoc = new XmlDocument();
